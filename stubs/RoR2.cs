@@ -171,9 +171,10 @@ namespace RoR2
         private static void GiveTeamMoney(TeamManager self, TeamIndex teamIndex, uint money)
         {
             List<CharacterMaster> players = PlayerCharacterMasterController.instances.Select(p => p.master).Where(m => m.teamIndex == teamIndex).ToList();
+            uint share = (uint)Math.Ceiling(money / (double)players.Count);
             foreach (CharacterMaster master in players)
             {
-                master.GiveMoney((uint)Math.Ceiling(money / (double)players.Count));
+                master.GiveMoney(share);
             }
         }
 
