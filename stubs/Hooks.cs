@@ -17,6 +17,12 @@ namespace On
         /// </summary>
         private static readonly Dictionary<Type, List<Delegate>> added = new Dictionary<Type, List<Delegate>>();
 
+        /// <summary>
+        /// Built chains, by orig type. Each orig type has one body, so a chain stays good until a
+        /// hook is added or removed.
+        /// </summary>
+        private static readonly Dictionary<Type, Delegate> chains = new Dictionary<Type, Delegate>();
+
         private static List<Delegate> For(Type origType)
         {
             if (!added.TryGetValue(origType, out List<Delegate> hooks))
@@ -28,15 +34,27 @@ namespace On
 
         private static Type OrigOf(Delegate hook) => hook.GetType().GetMethod("Invoke").GetParameters()[0].ParameterType;
 
-        public static void Add(Delegate hook) => For(OrigOf(hook)).Add(hook);
+        public static void Add(Delegate hook)
+        {
+            For(OrigOf(hook)).Add(hook);
+            chains.Clear();
+        }
 
-        public static void Remove(Delegate hook) => For(OrigOf(hook)).Remove(hook);
+        public static void Remove(Delegate hook)
+        {
+            For(OrigOf(hook)).Remove(hook);
+            chains.Clear();
+        }
 
         /// <summary>
         /// Wraps the body in every hook added for its orig type, the first added innermost.
         /// </summary>
         public static TOrig Chain<TOrig>(TOrig body) where TOrig : Delegate
         {
+            if (chains.TryGetValue(typeof(TOrig), out Delegate chain))
+            {
+                return (TOrig)chain;
+            }
             ParameterExpression[] parameters = typeof(TOrig).GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
             TOrig next = body;
             foreach (Delegate hook in For(typeof(TOrig)).ToArray())
@@ -44,6 +62,7 @@ namespace On
                 Expression[] arguments = new Expression[] { Expression.Constant(next) }.Concat(parameters).ToArray();
                 next = Expression.Lambda<TOrig>(Expression.Invoke(Expression.Constant(hook), arguments), parameters).Compile();
             }
+            chains[typeof(TOrig)] = next;
             return next;
         }
     }
