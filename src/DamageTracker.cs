@@ -83,8 +83,8 @@ namespace CompetitiveSurvival
         private static void Record(Frame f)
         {
             float num = Dealt(f);
-            Frame frame = ((inFlight.Count > 0) ? inFlight[inFlight.Count - 1] : null);
-            if (frame != null && frame.victim == f.victim)
+            Frame frame = inFlight.FindLast((Frame x) => x.victim == f.victim);
+            if (frame != null)
             {
                 frame.innerSameVictim += num;
             }
