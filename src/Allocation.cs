@@ -34,15 +34,15 @@ namespace CompetitiveSurvival
             {
                 return;
             }
-            int num = masters.IndexOf(master);
-            if (num < 0)
+            int index = masters.IndexOf(master);
+            if (index < 0)
             {
                 masters.Add(master);
                 weights.Add(weight);
             }
             else
             {
-                weights[num] += weight;
+                weights[index] += weight;
             }
         }
 
@@ -66,39 +66,39 @@ namespace CompetitiveSurvival
         public List<KeyValuePair<CharacterMaster, ulong>> Split(ulong total)
         {
             List<KeyValuePair<CharacterMaster, ulong>> list = new List<KeyValuePair<CharacterMaster, ulong>>();
-            double total2 = Total;
-            if (total == 0L || total2 <= 0.0)
+            double weightTotal = Total;
+            if (total == 0 || weightTotal <= 0.0)
             {
                 return list;
             }
-            ulong[] array = new ulong[masters.Count];
-            List<KeyValuePair<int, double>> list2 = new List<KeyValuePair<int, double>>();
-            ulong num = 0uL;
+            ulong[] amounts = new ulong[masters.Count];
+            List<KeyValuePair<int, double>> remainders = new List<KeyValuePair<int, double>>();
+            ulong assigned = 0;
             for (int i = 0; i < masters.Count; i++)
             {
-                double num2 = (double)total * (weights[i] / total2);
-                array[i] = (ulong)System.Math.Floor(num2);
-                num += array[i];
-                list2.Add(new KeyValuePair<int, double>(i, num2 - (double)array[i]));
+                double exact = total * (weights[i] / weightTotal);
+                amounts[i] = (ulong)System.Math.Floor(exact);
+                assigned += amounts[i];
+                remainders.Add(new KeyValuePair<int, double>(i, exact - amounts[i]));
             }
             // Ties in the remainder go to the lower index, so the same input always splits the
             // same way.
-            foreach (KeyValuePair<int, double> item in from r in list2
-                                                       orderby r.Value descending, r.Key
-                                                       select r)
+            foreach (KeyValuePair<int, double> remainder in from r in remainders
+                                                            orderby r.Value descending, r.Key
+                                                            select r)
             {
-                if (num >= total)
+                if (assigned >= total)
                 {
                     break;
                 }
-                array[item.Key]++;
-                num++;
+                amounts[remainder.Key]++;
+                assigned++;
             }
             for (int j = 0; j < masters.Count; j++)
             {
-                if (array[j] != 0L)
+                if (amounts[j] != 0)
                 {
-                    list.Add(new KeyValuePair<CharacterMaster, ulong>(masters[j], array[j]));
+                    list.Add(new KeyValuePair<CharacterMaster, ulong>(masters[j], amounts[j]));
                 }
             }
             return list;
