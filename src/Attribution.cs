@@ -88,7 +88,7 @@ namespace CompetitiveSurvival
         {
             foreach (PlayerCharacterMasterController pcmc in PlayerCharacterMasterController.instances)
             {
-                if ((bool)pcmc && (bool)pcmc.master)
+                if (pcmc && pcmc.master)
                 {
                     yield return pcmc.master;
                 }
@@ -102,7 +102,7 @@ namespace CompetitiveSurvival
         /// </summary>
         public static void ReportUnattributed(string what)
         {
-            string text = "unknown";
+            string caller = "unknown";
             // If the stack walk fails, the caller stays "unknown".
             try
             {
@@ -110,12 +110,12 @@ namespace CompetitiveSurvival
                 foreach (StackFrame stackFrame in frames)
                 {
                     MethodBase method = stackFrame.GetMethod();
-                    if (!(method == null))
+                    if (method != null)
                     {
-                        string text2 = ((method.DeclaringType != null) ? (method.DeclaringType.FullName ?? "") : "");
-                        if (!text2.StartsWith("CompetitiveSurvival") && !text2.StartsWith("System.") && !text2.StartsWith("MonoMod") && !text2.StartsWith("On.") && !method.Name.StartsWith("DMD<") && !method.Name.Contains("GiveTeam"))
+                        string typeName = method.DeclaringType?.FullName ?? "";
+                        if (!typeName.StartsWith("CompetitiveSurvival") && !typeName.StartsWith("System.") && !typeName.StartsWith("MonoMod") && !typeName.StartsWith("On.") && !method.Name.StartsWith("DMD<") && !method.Name.Contains("GiveTeam"))
                         {
-                            text = text2 + "." + method.Name;
+                            caller = typeName + "." + method.Name;
                             break;
                         }
                     }
@@ -124,9 +124,9 @@ namespace CompetitiveSurvival
             catch
             {
             }
-            if (reported.Add(what + "|" + text))
+            if (reported.Add(what + "|" + caller))
             {
-                Log.Info("Team " + what + " from '" + text + "' could not be attributed to a player; vanilla behaviour used.");
+                Log.Info("Team " + what + " from '" + caller + "' could not be attributed to a player; vanilla behaviour used.");
             }
         }
     }
