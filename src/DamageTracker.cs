@@ -48,8 +48,8 @@ namespace CompetitiveSurvival
             Frame frame = new Frame
             {
                 victim = self,
-                attacker = ((damageInfo != null) ? Attribution.PlayerOf(damageInfo.attacker) : null),
-                before = ((bool)self ? self.combinedHealth : 0f)
+                attacker = damageInfo != null ? Attribution.PlayerOf(damageInfo.attacker) : null,
+                before = self ? self.combinedHealth : 0f
             };
             inFlight.Add(frame);
             try
@@ -71,8 +71,8 @@ namespace CompetitiveSurvival
             {
                 return 0f;
             }
-            float num = f.before - f.victim.combinedHealth;
-            return (num > 0f) ? num : 0f;
+            float dealt = f.before - f.victim.combinedHealth;
+            return dealt > 0f ? dealt : 0f;
         }
 
         /// <summary>
@@ -82,18 +82,18 @@ namespace CompetitiveSurvival
         /// </summary>
         private static void Record(Frame f)
         {
-            float num = Dealt(f);
-            Frame frame = inFlight.FindLast((Frame x) => x.victim == f.victim);
-            if (frame != null)
+            float dealt = Dealt(f);
+            Frame enclosing = inFlight.FindLast(x => x.victim == f.victim);
+            if (enclosing != null)
             {
-                frame.innerSameVictim += num;
+                enclosing.innerSameVictim += dealt;
             }
-            if (!f.consumed && (bool)f.attacker && (bool)f.victim)
+            if (!f.consumed && f.attacker && f.victim)
             {
-                float num2 = num - f.innerSameVictim;
-                if (num2 > 0f)
+                float credited = dealt - f.innerSameVictim;
+                if (credited > 0f)
                 {
-                    recorded.GetValue(f.victim, (HealthComponent _) => new Allocation()).Add(f.attacker, num2);
+                    recorded.GetValue(f.victim, _ => new Allocation()).Add(f.attacker, credited);
                 }
             }
         }
@@ -110,27 +110,27 @@ namespace CompetitiveSurvival
             {
                 return allocation;
             }
-            if (recorded.TryGetValue(victim, out var value))
+            if (recorded.TryGetValue(victim, out Allocation shares))
             {
-                allocation.AddAll(value);
+                allocation.AddAll(shares);
                 recorded.Remove(victim);
             }
-            float num = 0f;
+            float innerDealt = 0f;
             // Walks from the innermost frame outward. Each frame's dealt amount already includes
             // the frame inside it, so that inner frame's total is subtracted. Marking the frame
             // consumed stops Record from crediting it again as the stack unwinds.
-            for (int num2 = inFlight.Count - 1; num2 >= 0; num2--)
+            for (int i = inFlight.Count - 1; i >= 0; i--)
             {
-                Frame frame = inFlight[num2];
-                if (!(frame.victim != victim) && !frame.consumed)
+                Frame frame = inFlight[i];
+                if (frame.victim == victim && !frame.consumed)
                 {
-                    float num3 = Dealt(frame);
-                    float num4 = num3 - frame.innerSameVictim - num;
-                    if ((bool)frame.attacker && num4 > 0f)
+                    float dealt = Dealt(frame);
+                    float share = dealt - frame.innerSameVictim - innerDealt;
+                    if (frame.attacker && share > 0f)
                     {
-                        allocation.Add(frame.attacker, num4);
+                        allocation.Add(frame.attacker, share);
                     }
-                    num = num3;
+                    innerDealt = dealt;
                     frame.consumed = true;
                 }
             }
