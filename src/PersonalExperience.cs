@@ -91,7 +91,7 @@ namespace CompetitiveSurvival
             // Credits happen at award time, on the host only, for player-team bodies while
             // experience is not suppressed. The vanilla award still runs, and its delivery is
             // swallowed at 526.
-            if ((bool)NetworkServer.active && !SuppressExperience.suppressExperience && (bool)body && (bool)body.master && body.master.teamIndex == TeamIndex.Player)
+            if (NetworkServer.active && !SuppressExperience.suppressExperience && body && body.master && body.master.teamIndex == TeamIndex.Player)
             {
                 Allocation to = Attribution.Current ?? Allocation.Single(Attribution.ResolvePlayer(body.master));
                 Credit(to, amount);
@@ -167,7 +167,7 @@ namespace CompetitiveSurvival
         /// </summary>
         private static void Credit(Allocation to, ulong amount)
         {
-            if (amount == 0L)
+            if (amount == 0)
             {
                 return;
             }
@@ -180,9 +180,9 @@ namespace CompetitiveSurvival
             }
             else
             {
-                foreach (CharacterMaster item2 in Attribution.PlayerMasters().ToList())
+                foreach (CharacterMaster playerMaster in Attribution.PlayerMasters().ToList())
                 {
-                    CreditOne(item2, amount);
+                    CreditOne(playerMaster, amount);
                 }
             }
             QueueSend();
@@ -195,12 +195,12 @@ namespace CompetitiveSurvival
         /// </summary>
         private static ulong ScaleForPlayerCount(ulong amount)
         {
-            ulong num = (ulong)Math.Max(1, PlayerCharacterMasterController.instances.Count);
-            if (amount > ulong.MaxValue / num)
+            ulong playerCount = (ulong)Math.Max(1, PlayerCharacterMasterController.instances.Count);
+            if (amount > ulong.MaxValue / playerCount)
             {
                 return ulong.MaxValue;
             }
-            return amount * num;
+            return amount * playerCount;
         }
 
         private static void CreditOne(CharacterMaster master, ulong amount)
@@ -209,17 +209,16 @@ namespace CompetitiveSurvival
             {
                 return;
             }
-            xp.TryGetValue(master, out var value);
-            ulong num = value + amount;
+            xp.TryGetValue(master, out ulong current);
+            ulong sum = current + amount;
             // Saturates at ulong.MaxValue if the addition overflows.
-            xp[master] = ((num < value) ? ulong.MaxValue : num);
+            xp[master] = sum < current ? ulong.MaxValue : sum;
             master.TrackBeadExperience(amount);
         }
 
         public static ulong XpOf(CharacterMaster master)
         {
-            ulong value;
-            return ((bool)master && xp.TryGetValue(master, out value)) ? value : 0;
+            return master && xp.TryGetValue(master, out ulong value) ? value : 0;
         }
 
         public static uint LevelOf(CharacterMaster master)
@@ -237,12 +236,12 @@ namespace CompetitiveSurvival
             {
                 return LevelOf(characterMaster);
             }
-            uint num = 1u;
+            uint level = 1;
             foreach (CharacterMaster playerMaster in Attribution.PlayerMasters())
             {
-                num = Math.Max(num, LevelOf(playerMaster));
+                level = Math.Max(level, LevelOf(playerMaster));
             }
-            return num;
+            return level;
         }
 
         private static uint TeamManager_GetTeamLevel(On.RoR2.TeamManager.orig_GetTeamLevel orig, TeamManager self, TeamIndex teamIndex)
@@ -273,7 +272,7 @@ namespace CompetitiveSurvival
 
         private static void GoldGatFire_FireBullet(On.EntityStates.GoldGat.GoldGatFire.orig_FireBullet orig, GoldGatFire self)
         {
-            levelContext.Add((self != null) ? self.bodyMaster : null);
+            levelContext.Add(self != null ? self.bodyMaster : null);
             try
             {
                 orig(self);
@@ -345,42 +344,42 @@ namespace CompetitiveSurvival
         /// </summary>
         private static void OnLevelsMaybeChanged()
         {
-            bool flag = false;
-            bool flag2 = false;
-            CharacterMaster characterMaster = LocalUserManager.GetFirstLocalUser()?.cachedMaster;
+            bool changed = false;
+            bool localLevelUp = false;
+            CharacterMaster localMaster = LocalUserManager.GetFirstLocalUser()?.cachedMaster;
             foreach (CharacterMaster playerMaster in Attribution.PlayerMasters())
             {
-                uint num = LevelOf(playerMaster);
-                if (!knownLevel.TryGetValue(playerMaster, out var value))
+                uint level = LevelOf(playerMaster);
+                if (!knownLevel.TryGetValue(playerMaster, out uint known))
                 {
-                    value = 1u;
+                    known = 1;
                 }
-                if (num != value)
+                if (level != known)
                 {
-                    knownLevel[playerMaster] = num;
-                    flag = true;
-                    if (num > value && playerMaster == characterMaster)
+                    knownLevel[playerMaster] = level;
+                    changed = true;
+                    if (level > known && playerMaster == localMaster)
                     {
-                        flag2 = true;
+                        localLevelUp = true;
                     }
                 }
             }
-            if (!flag)
+            if (!changed)
             {
                 return;
             }
-            foreach (CharacterMaster readOnlyInstances in CharacterMaster.readOnlyInstancesList)
+            foreach (CharacterMaster master in CharacterMaster.readOnlyInstancesList)
             {
-                if ((bool)readOnlyInstances && readOnlyInstances.teamIndex == TeamIndex.Player)
+                if (master && master.teamIndex == TeamIndex.Player)
                 {
-                    CharacterBody body = readOnlyInstances.GetBody();
-                    if ((bool)body)
+                    CharacterBody body = master.GetBody();
+                    if (body)
                     {
                         body.OnTeamLevelChanged();
                     }
                 }
             }
-            if (flag2)
+            if (localLevelUp)
             {
                 GlobalEventManager.OnTeamLevelUp(TeamIndex.Player);
             }
@@ -394,7 +393,7 @@ namespace CompetitiveSurvival
 
         private static void QueueSend()
         {
-            if (!sendQueued && (bool)NetworkServer.active)
+            if (!sendQueued && NetworkServer.active)
             {
                 sendQueued = true;
                 RoR2Application.onNextUpdate += FlushSend;
