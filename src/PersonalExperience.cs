@@ -90,7 +90,7 @@ namespace CompetitiveSurvival
         {
             // Credits happen at award time, on the host only, for player-team bodies while
             // experience is not suppressed. The vanilla award still runs, and its delivery is
-            // swallowed at 526.
+            // swallowed in TeamManager_GiveTeamExperience.
             if (NetworkServer.active && !SuppressExperience.suppressExperience && body && body.master && body.master.teamIndex == TeamIndex.Player)
             {
                 Allocation to = Attribution.Current ?? Allocation.Single(Attribution.ResolvePlayer(body.master));
