@@ -3,7 +3,7 @@ using R2API.Networking;
 using R2API.Utils;
 namespace CompetitiveSurvival
 {
-    [BepInPlugin("elraren.CompetitiveSurvival", "CompetitiveSurvival", "1.0.0")]
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     [BepInDependency("com.bepis.r2api.networking", BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
     public class CompetitiveSurvivalPlugin : BaseUnityPlugin
@@ -30,7 +30,7 @@ namespace CompetitiveSurvival
             DamageTracker.Enable();
             PersonalGold.Enable();
             PersonalExperience.Enable();
-            Log.Info("CompetitiveSurvival 1.0.0 enabled: personal gold (damage-share kills) and personal XP/levels.");
+            Log.Info($"{PluginName} {PluginVersion} enabled: personal gold (damage-share kills) and personal XP/levels.");
         }
 
         /// <summary>
