@@ -56,9 +56,9 @@ namespace CompetitiveSurvival
                 orig(self, teamIndex, money);
                 return;
             }
-            foreach (KeyValuePair<CharacterMaster, ulong> item in allocation.Split(money))
+            foreach (KeyValuePair<CharacterMaster, ulong> share in allocation.Split(money))
             {
-                item.Key.GiveMoney((uint)item.Value);
+                share.Key.GiveMoney((uint)share.Value);
             }
         }
     }
